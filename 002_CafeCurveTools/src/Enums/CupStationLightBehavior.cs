@@ -1,0 +1,9 @@
+namespace CafeCurveTools.Enums
+{
+    public enum CupStationLightBehavior {
+        Disabled,
+        Flash,
+        Steady,
+        FlashAndSteady
+    }
+}

@@ -1,0 +1,8 @@
+namespace CafeCurveTools.Enums
+{
+    public enum DailyScheduleType
+    {
+        freeTime,
+        disaTime
+    }
+}

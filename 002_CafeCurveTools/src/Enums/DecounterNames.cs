@@ -1,0 +1,9 @@
+namespace CafeCurveTools.Enums
+{
+    public enum DecounterNames
+    {
+        decounterBrewerWaste,
+        decounterPaperRoll,
+        decounterWaterfilter
+    }
+}

@@ -1,0 +1,8 @@
+namespace CafeCurveTools.Enums
+{
+    public enum LevelNames
+    {
+        cup1Water,
+        cup2Water
+    }
+}

@@ -1,0 +1,41 @@
+namespace CafeCurveTools.Enums
+{
+    public enum VarNames
+    {
+        AutoClean,
+        company,
+        phone,
+        selection01FV,
+        selection02FV,
+        selection03FV,
+        selection04FV,
+        selection05FV,
+        selection06FV,
+        selection07FV,
+        selection08FV,
+        selection09FV,
+        selection10FV,
+        selection11FV,
+        selection12FV,
+        selection13FV,
+        selection14FV,
+        selection15FV,
+        selection16FV,
+        selection17FV,
+        selection18FV,
+        selection19FV,
+        selection20FV,
+        selection21FV,
+        selection22FV,
+        selection23FV,
+        selection24FV,
+        vmc = 28,
+        weekDay1,
+        weekDay2,
+        weekDay3,
+        weekDay4,
+        weekDay5,
+        weekDay6,
+        weekDay7
+    }
+}
