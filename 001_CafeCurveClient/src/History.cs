@@ -2,7 +2,6 @@ using CafeCurveTools;
 using CafeCurveTools.Entities;
 using CafeCurveTools.Enums;
 using Middleware.DataModel.DTO;
-using Middleware.TransactionService.API.Models;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using System;

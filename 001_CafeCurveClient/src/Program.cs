@@ -14,7 +14,6 @@ using CafeCurveTools.Enums;
 using CafeCurveTools.Entities;
 using TimeZoneConverter;
 using Middleware.DataModel.DTO;
-using Middleware.TransactionService.API.Models;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -63,9 +62,9 @@ namespace CafeCurveClient
         {
           Dictionary<string, string> varCsvValues = DataFileUtilities.GetIdxValues(File.ReadAllText(settingsFiles.First(x => x.EndsWith(CafeCurveFilenames.VarsCsv, StringComparison.OrdinalIgnoreCase))));
 
-          if(varCsvValues.ContainsKey(VarNames.SerialNumber.ToString()))
+          if(varCsvValues.ContainsKey(VarNames.vmc.ToString()))
           {
-            vendMachineModel = varCsvValues[VarNames.SerialNumber.ToString()];
+            vendMachineModel = varCsvValues[VarNames.vmc.ToString()];
           }
         }
         catch

@@ -105,7 +105,7 @@ namespace CafeCurveClient
 
             if (!string.IsNullOrEmpty(varsCsvPath))
             {
-                vmc = GetIdxValue(new FileInfo(varsCsvPath), nameof(VarNames.VMC));
+                vmc = GetIdxValue(new FileInfo(varsCsvPath), nameof(VarNames.vmc));
                 logger.LogDebug($"Detected machine model: {vmc}.");
             }
 
@@ -932,7 +932,7 @@ namespace CafeCurveClient
 
             try
             {
-                foreach (QuantityItem quantityItem in DataFileUtilities.GetQuantityItems(configuration["DecountersFile"], Encoding.Default))
+                foreach (QuantityItem quantityItem in DataFileUtilities.GetQuantityItems(new FileInfo(configuration["DecountersFile"]), Encoding.Default))
                 {
                     switch (quantityItem.Idx.ToLower())
                     {
@@ -1026,17 +1026,17 @@ namespace CafeCurveClient
                                 break;
                             case "ResetBrewerWasteDecounter":
                                 this.SendMessage("ResetDecntr", "Reset brewer waste decounter requested.");
-                                this.ResetDecounter(DecounterNames.DecounterBrewerWaste);
+                                this.ResetDecounter(DecounterNames.decounterBrewerWaste);
                                 this.SendDecounters();
                                 break;
                             case "ResetPaperRollDecounter":
                                 this.SendMessage("ResetDecntr", "Reset paper roll decounter requested.");
-                                this.ResetDecounter(DecounterNames.DecounterPaperRoll);
+                                this.ResetDecounter(DecounterNames.decounterPaperRoll);
                                 this.SendDecounters();
                                 break;
                             case "ResetWaterFilterDecounter":
                                 this.SendMessage("ResetDecntr", "Reset water filter decounter requested.");
-                                this.ResetDecounter(DecounterNames.DecounterWaterFilter);
+                                this.ResetDecounter(DecounterNames.decounterWaterfilter);
                                 this.SendDecounters();
                                 break;
                             case "SendDecounters":

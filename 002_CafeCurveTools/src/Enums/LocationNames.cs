@@ -2,6 +2,6 @@ namespace CafeCurveTools.Enums
 {
     public enum LocationNames
     {
-        machineID
+        ID
     }
 }

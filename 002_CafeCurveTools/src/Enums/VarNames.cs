@@ -29,6 +29,7 @@ namespace CafeCurveTools.Enums
         selection22FV,
         selection23FV,
         selection24FV,
+        revision,
         vmc = 28,
         weekDay1,
         weekDay2,

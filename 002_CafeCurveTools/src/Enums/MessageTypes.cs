@@ -1,0 +1,7 @@
+namespace CafeCurveTools.Enums
+{
+    public enum MessageTypes
+    {
+        Message
+    }
+}
