@@ -30,7 +30,7 @@ echo "$user:cafecurve" | chpasswd
 chown "$user" "$dir/home"
 
 if [ ! -f "$dir/server.pem" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=Cafe Curve test CA" -keyout "$dir/ca.key" -out "$dir/ca.pem" 2> /dev/null
+  openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj "/CN=Cafe Curve test CA $(date +%s%N)" -keyout "$dir/ca.key" -out "$dir/ca.pem" 2> /dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=localhost" -keyout "$dir/server.key" -out "$dir/server.csr" 2> /dev/null
   printf 'subjectAltName=IP:127.0.0.1,DNS:localhost,DNS:api.twilio.com,DNS:api.mailgun.net\nextendedKeyUsage=serverAuth\ncrlDistributionPoints=URI:http://127.0.0.1:8081/ca.crl\n' > "$dir/server.ext"
   openssl x509 -req -in "$dir/server.csr" -CA "$dir/ca.pem" -CAkey "$dir/ca.key" -CAcreateserial -days 30 -extfile "$dir/server.ext" -out "$dir/server.pem" 2> /dev/null
