@@ -18,9 +18,14 @@ if [ ! -x /usr/sbin/vsftpd ] || [ ! -x /usr/sbin/sshd ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq vsftpd openssh-server > /dev/null
 fi
 
-# stop what an earlier run started
+# stop what an earlier run started (a process whose command line names this folder)
 for pidfile in "$dir"/*.pid; do
-  [ -f "$pidfile" ] && kill "$(cat "$pidfile")" 2> /dev/null || true
+  [ -f "$pidfile" ] || continue
+  pid=$(cat "$pidfile")
+  if tr '\0' ' ' < "/proc/$pid/cmdline" 2> /dev/null | grep -q "$dir"; then
+    kill "$pid"
+    while kill -0 "$pid" 2> /dev/null; do sleep 0.1; done
+  fi
   rm -f "$pidfile"
 done
 
