@@ -198,11 +198,9 @@ namespace CafeCurveTools
         public static CafeCurveSettings ReadSettings(List<FileInfo> settingsFiles)
         {
             CafeCurveSettings settings = new CafeCurveSettings { TimeZoneName = TimeZoneInfo.Local.Id };
-            Func<string, string> content = name =>
-            {
-                FileInfo file = settingsFiles.FirstOrDefault(x => x.Name.Equals(name, StringComparison.OrdinalIgnoreCase) && File.Exists(x.FullName));
-                return file == null ? null : File.ReadAllText(file.FullName);
-            };
+            Dictionary<string, string> contents = settingsFiles.Where(x => File.Exists(x.FullName)).GroupBy(x => x.Name, StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(x => x.Key, x => File.ReadAllText(x.First().FullName), StringComparer.OrdinalIgnoreCase);
+            Func<string, string> content = name => contents.ContainsKey(name) ? contents[name] : null;
             Dictionary<string, Dictionary<string, string>> idxValues = new[] { CafeCurveFilenames.VarsCsv, CafeCurveFilenames.VmcCsv }
                 .ToDictionary(x => x, x => content(x) == null ? new Dictionary<string, string>() : GetIdxValues(content(x)));
             Dictionary<string, string> vars = idxValues[CafeCurveFilenames.VarsCsv];
