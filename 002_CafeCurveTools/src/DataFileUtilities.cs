@@ -214,9 +214,11 @@ namespace CafeCurveTools
                 }
             }
 
+            Dictionary<string, List<TimeWindow>> schedules = new[] { CafeCurveFilenames.FreeVendCsv, CafeCurveFilenames.DisableMachineCsv }
+                .ToDictionary(x => x, x => content(x) == null ? new List<TimeWindow>() : GetSchedule(content(x)));
             foreach (var field in TimeWindowFields())
             {
-                TimeWindow window = content(field.File) == null ? null : GetSchedule(content(field.File)).FirstOrDefault(x => x.Idx == field.Idx);
+                TimeWindow window = schedules[field.File].FirstOrDefault(x => x.Idx == field.Idx);
                 if (window != null)
                 {
                     field.Slot.SetValue(field.Owner(settings), new TimeSlot { Start = window.IniTime, End = window.EndTime });

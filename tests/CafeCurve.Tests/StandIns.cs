@@ -34,6 +34,16 @@ namespace CafeCurve.Tests
             }
         }
 
+        /// <summary>A 127.0.0.1 port that nothing listens on.</summary>
+        public static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
         private static string Up(string dir)
         {
             return File.Exists(Path.Combine(dir, "CafeCurve.slnx")) ? dir : Up(Path.GetDirectoryName(dir.TrimEnd('/')));
@@ -52,10 +62,7 @@ namespace CafeCurve.Tests
 
         private MiddlewareServer(int clockOffsetMinutes)
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            Port = Repo.FreePort();
 
             process = Process.Start(new ProcessStartInfo("dotnet", $"{Repo.Output("stubs/Middleware", "MiddlewareStandIn.dll")} {Port} machine cafecurve {clockOffsetMinutes}") { RedirectStandardOutput = true });
             process.OutputDataReceived += (s, e) => { };

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using Middleware.DataModel.DTO.v2;
 using Middleware.WebService.Client;
 using Xunit;
@@ -23,12 +21,8 @@ namespace CafeCurve.Tests
         [InlineData("no server")]
         public void AFailedCallReturnsFalseNullOrEmptyAndDoesNotThrow(string failure)
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
             WebServiceClient client = failure == "no server"
-                ? new WebServiceClient($"http://127.0.0.1:{closedPort}", "machine", "cafecurve")
+                ? new WebServiceClient($"http://127.0.0.1:{Repo.FreePort()}", "machine", "cafecurve")
                 : new WebServiceClient($"http://127.0.0.1:{middleware.Port}", "machine", "wrong");
             DateTime? sentTime = new DateTime(2026, 12, 1, 8, 0, 0, DateTimeKind.Utc);
             string file = Path.GetTempFileName();
