@@ -7,7 +7,8 @@
 # It installs the Debian packages when missing, and makes its own CA (ca.pem) and a server certificate for 127.0.0.1,
 # localhost, api.twilio.com and api.mailgun.net whose revocation list the services stand-in serves, all in
 # /tmp/cafecurve-servers. The machine's trust store is left as it is: a calling process trusts the CA through
-# SSL_CERT_FILE=/tmp/cafecurve-servers/ca.pem.
+# SSL_CERT_FILE=/tmp/cafecurve-servers/ca.pem. The SFTP server's host key is put in the user's ~/.ssh/known_hosts as
+# the key of [127.0.0.1]:2222, in place of an earlier one.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 dir=/tmp/cafecurve-servers
@@ -45,6 +46,10 @@ if [ ! -f "$dir/server.pem" ]; then
   openssl ca -config "$dir/ca.cnf" -gencrl -keyfile "$dir/ca.key" -cert "$dir/ca.pem" 2> /dev/null | openssl crl -outform DER -out "$dir/ca.crl"
 fi
 [ -f "$dir/ssh_host_ed25519_key" ] || ssh-keygen -q -t ed25519 -N '' -f "$dir/ssh_host_ed25519_key"
+mkdir -p -m 700 ~/.ssh
+touch ~/.ssh/known_hosts
+sed -i '/^\[127\.0\.0\.1\]:2222 /d' ~/.ssh/known_hosts
+echo "[127.0.0.1]:2222 $(cut -d ' ' -f 1,2 "$dir/ssh_host_ed25519_key.pub")" >> ~/.ssh/known_hosts
 
 cat > "$dir/vsftpd.conf" << CONF
 listen=YES

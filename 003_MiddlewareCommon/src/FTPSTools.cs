@@ -19,7 +19,7 @@ namespace Middleware.Common
                 try
                 {
                     // create an FTP client and specify the host, username and password
-                    FtpClient client = new FtpClient(hostname, username, password);
+                    using FtpClient client = new FtpClient(hostname, username, password);
 
                     // begin connecting to the server
                     client.EncryptionMode = FtpEncryptionMode.Explicit;
@@ -53,7 +53,7 @@ namespace Middleware.Common
                 try
                 {
                     // create an FTP client and specify the host, username and password
-                    FtpClient client = new FtpClient(hostname, username, password);
+                    using FtpClient client = new FtpClient(hostname, username, password);
 
                     // begin connecting to the server
                     client.EncryptionMode = FtpEncryptionMode.Explicit;

@@ -94,6 +94,8 @@ namespace Middleware.Common
                 foreach (var addr2 in addresses)
                 {
                     output = new AddressDTO();
+                    streetNumber = string.Empty;
+                    streetName = string.Empty;
 
                     if (addr2.Coordinates != null)
                     {

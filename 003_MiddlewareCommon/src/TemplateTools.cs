@@ -1,4 +1,5 @@
 using HandlebarsDotNet;
+using Newtonsoft.Json.Linq;
 using System;
 using System.Linq;
 
@@ -15,8 +16,10 @@ namespace Middleware.Common
         /// <returns>A function (i.e. delegate) that can accept an object to serve as the data context for the template and will output an HTML string.</returns>
         public Func<object, string> CompileTemplateWithHelpers(string template, string currencySymbol)
         {
+            IHandlebars handlebars = Handlebars.Create();
+
             #region Register Helper: ifCompare
-            Handlebars.RegisterHelper("ifCompare", (writer, options, context, args) =>
+            handlebars.RegisterHelper("ifCompare", (writer, options, context, args) =>
             {
                 if (args.Length != 3)
                 {
@@ -42,7 +45,7 @@ namespace Middleware.Common
                     return;
                 }
 
-                if ((args[0].GetType().Name == "String") || (args[0].GetType().Name == "JValue"))
+                if ((args[0].GetType().Name == "String") || (args[0] is JValue value && value.Type != JTokenType.Integer && value.Type != JTokenType.Float))
                 {
                     string string1 = args[0].ToString()!;
                     string string2 = args[2].ToString()!;
@@ -156,9 +159,9 @@ namespace Middleware.Common
             #endregion
 
             #region Register Helper: sumAsCurrency
-            Handlebars.RegisterHelper("sumAsCurrency", (writer, context, args) =>
+            handlebars.RegisterHelper("sumAsCurrency", (writer, context, args) =>
             {
-                float sum = 0f;
+                double sum = 0d;
 
                 if (args.Length == 0)
                 {
@@ -172,33 +175,33 @@ namespace Middleware.Common
                     return;
                 }
 
-                sum += float.Parse(args[0].ToString()!);
+                sum += double.Parse(args[0].ToString()!);
 
                 if (args.Length >= 2 && args[1] != null && args[1].GetType().Name != "UndefinedBindingResult")
                 {
-                    sum += float.Parse(args[1].ToString()!);
+                    sum += double.Parse(args[1].ToString()!);
                 }
                 if (args.Length >= 3 && args[2] != null && args[2].GetType().Name != "UndefinedBindingResult")
                 {
-                    sum += float.Parse(args[2].ToString()!);
+                    sum += double.Parse(args[2].ToString()!);
                 }
                 if (args.Length >= 4 && args[3] != null && args[3].GetType().Name != "UndefinedBindingResult")
                 {
-                    sum += float.Parse(args[3].ToString()!);
+                    sum += double.Parse(args[3].ToString()!);
                 }
                 if (args.Length >= 5 && args[4] != null && args[4].GetType().Name != "UndefinedBindingResult")
                 {
-                    sum += float.Parse(args[4].ToString()!);
+                    sum += double.Parse(args[4].ToString()!);
                 }
 
-                writer.Write(sum.ToString(currencySymbol + "########.00"));
+                writer.Write(sum.ToString(currencySymbol + "#######0.00"));
 
                 return;
             });
             #endregion
 
             // compile the template now
-            var compiledTemplate = Handlebars.Compile(template);
+            var compiledTemplate = handlebars.Compile(template);
             return compiledTemplate;
         }
 

@@ -36,7 +36,7 @@ namespace Middleware.Common
             {
                 postalCode = postalCode.Split(' ')[0];
             }
-            if (!int.TryParse(postalCode.Substring(0, 1), out int _))
+            if (!int.TryParse(postalCode.Substring(0, System.Math.Min(1, postalCode.Length)), out int _))
             {
                 // not a US postal code; pass only 3 characters for locality (e.g. Canada, UK, etc.)
                 postalCode = postalCode.Substring(0, System.Math.Min(3, postalCode.Length));
@@ -56,6 +56,7 @@ namespace Middleware.Common
 
                     result = readTask.Result;
                 }
+                sendTask.Result.Dispose();
             }
 
             return result;
@@ -79,6 +80,7 @@ namespace Middleware.Common
 
                     forecastJson = readTask.Result;
                 }
+                sendTask.Result.Dispose();
             }
 
             return forecastJson;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net.NetworkInformation;
 using System.Net.Http;
 using System.Text;
 using Microsoft.Extensions.Configuration;
@@ -52,6 +53,7 @@ namespace CafeCurve.Tests
 
             Assert.Equal("daily report", File.ReadAllText(Path.Combine(Servers, "home", name + "-file.txt")));
             Assert.Equal("receipt", File.ReadAllText(Path.Combine(Servers, "home", name + "-bytes.txt")));
+            Assert.DoesNotContain(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections(), x => x.RemoteEndPoint.Port == 21 && x.State == TcpState.Established);
         }
 
         [Fact]
@@ -75,6 +77,12 @@ namespace CafeCurve.Tests
             Assert.True(SFTPTools.SendSFTPFile("127.0.0.1", 2222, "cafecurve", "cafecurve", file, remote));
 
             Assert.Equal("sales export", File.ReadAllText(remote));
+
+            // a file this process may only read (as root too), and a host name whose key known_hosts does not list
+            Assert.True(SFTPTools.SendSFTPFile("127.0.0.1", 2222, "cafecurve", "cafecurve", "/proc/sys/kernel/ostype", remote));
+            Assert.Equal(File.ReadAllText("/proc/sys/kernel/ostype"), File.ReadAllText(remote));
+            Assert.False(SFTPTools.SendSFTPFile("localhost", 2222, "cafecurve", "cafecurve", file, remote + ".refused", maxTries: 1));
+            Assert.False(File.Exists(remote + ".refused"));
         }
 
         [Fact]
@@ -139,6 +147,7 @@ namespace CafeCurve.Tests
 
             Assert.Equal("yes", merge("longer", "==", "\"abc\""));
             Assert.Equal("yes", merge("five", "=", "5"));
+            Assert.Equal("yes", new TemplateTools().MergeDataIntoTemplate("{{#ifCompare total \">\" limit}}yes{{else}}no{{/ifCompare}}", JObject.Parse("{\"total\": 25, \"limit\": 19}"), "$"));
         }
 
         [Fact]
