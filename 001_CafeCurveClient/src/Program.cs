@@ -237,6 +237,7 @@ namespace CafeCurveClient
             switch (fi.Name.ToLower())
             {
               case "canister.csv":
+                try
                 {
                   var items = DataFileUtilities.GetCanisterItems(File.ReadAllText(fi.FullName));
 
@@ -248,6 +249,10 @@ namespace CafeCurveClient
                   {
                     testPassed = false;
                   }
+                }
+                catch
+                {
+                  testPassed = false;
                 }
                 break;
               case "category1.csv":
@@ -324,13 +329,20 @@ namespace CafeCurveClient
                 }
                 break;
               case "english.xml":
-                if (fi.FullName.Contains("text-"))
+                try
                 {
-                  testPassed = (DataFileUtilities.GetLanguageStrings(File.ReadAllText(fi.FullName)).Count > 0);
+                  if (fi.FullName.Contains("text-"))
+                  {
+                    testPassed = (DataFileUtilities.GetLanguageStrings(File.ReadAllText(fi.FullName)).Count > 0);
+                  }
+                  else
+                  {
+                    testPassed = DataFileUtilities.GetLanguageStrings(File.ReadAllText(fi.FullName)).Count > 0;
+                  }
                 }
-                else
+                catch
                 {
-                  testPassed = DataFileUtilities.GetLanguageStrings(File.ReadAllText(fi.FullName)).Count > 0;
+                  testPassed = false;
                 }
                 break;
               case "freevend.csv":

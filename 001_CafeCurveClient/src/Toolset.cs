@@ -437,7 +437,7 @@ namespace CafeCurveClient
             {
                 logger.LogInformation($"Executing bash command as root: {command}");
 
-                var proc = new Process
+                using var proc = new Process
                 {
                     StartInfo = new ProcessStartInfo
                     {
@@ -660,6 +660,7 @@ namespace CafeCurveClient
             catch (Exception ex)
             {
                 logger.LogError(ex, $"Failed to load history");
+                InstanceHistory = new History();
             }
         }
 
@@ -783,7 +784,7 @@ namespace CafeCurveClient
                     {
                         logger.LogInformation($"The upload of file {dataFileInfo.FullName} to middleware succeeded as data file GUID {metadata.DataFileGuid}.");
                         InstanceHistory.DailyActionsDataFileGuid = metadata.DataFileGuid.Value;
-                        InstanceHistory.LastDailyActionLineNumber = dailyActionsInFile.Select(x => x.LineNumber).Max();
+                        InstanceHistory.LastDailyActionLineNumber = dailyActionsInFile.Select(x => x.LineNumber).DefaultIfEmpty().Max();
                         this.WriteHistory();
                     }
                     else
@@ -814,7 +815,7 @@ namespace CafeCurveClient
                 if (this.middlewareClient.SendDataFileAppend(this.machineId, InstanceHistory.DailyActionsDataFileGuid, Encoding.ASCII.GetBytes(dailyActionsJson.ToString())))
                 {
                     logger.LogDebug($"Successfully appended {dailyActionsJson.Length} bytes of data to data file GUID {InstanceHistory.DailyActionsDataFileGuid} in middleware.");
-                    this.InstanceHistory.LastDailyActionLineNumber = dailyActionsInFile.Select(x => x.LineNumber).Max();
+                    this.InstanceHistory.LastDailyActionLineNumber = dailyActionsInFile.Select(x => x.LineNumber).DefaultIfEmpty().Max();
                     this.WriteHistory();
                 }
                 else
@@ -1084,8 +1085,8 @@ namespace CafeCurveClient
                     return;
                 }
 
-                // If the file version is empty, use the "revision" value from VARS.CSV instead.
-                if (string.IsNullOrEmpty(version))
+                // If the file version is empty or unknown ("0.0.0.0"), use the "revision" value from VARS.CSV instead.
+                if (string.IsNullOrEmpty(version) || version == "0.0.0.0")
                 {
                     version = this.GetIdxValue(new FileInfo(CafeCurveFilenames.VarsCsv), nameof(VarNames.revision));
                 }

@@ -158,6 +158,7 @@ namespace CafeCurve.Tests
         {
             using (StandInMachine machine = new StandInMachine(middleware))
             {
+                File.WriteAllText(machine.FilePath("cafecurve/History.xml"), "not xml"); // read as no history
                 machine.Run("/sales");
                 machine.Run("/sales");
 
@@ -181,6 +182,9 @@ namespace CafeCurve.Tests
                 File.AppendAllText(machine.FilePath("dailyActions.csv"), "2026-12-04,5,000111\n");
                 machine.Run("/dailyactions");
                 machine.Run("/dailyactions");
+                File.Delete(machine.FilePath("cafecurve/History.xml"));
+                File.WriteAllText(machine.FilePath("dailyActions.csv"), string.Empty);
+                Assert.Equal(0, machine.Run("/dailyactions").ExitCode);
 
                 string content = (string)middleware.Received(machine.Id)["files"].Single(x => (string)x["filename"] == "DailyActions.json")["content"];
                 Assert.Equal("\"12/01/2026\": \"111111\",\n\"12/02/2026\": \"101010\",\n\"12/03/2026\": \"110000\",\n\"12/04/2026\": \"000111\",\n", content);
