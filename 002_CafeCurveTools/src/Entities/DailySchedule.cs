@@ -47,7 +47,7 @@ namespace CafeCurveTools.Entities
         }
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return JsonConvert.SerializeObject(this).GetHashCode();
         }
     }
 }

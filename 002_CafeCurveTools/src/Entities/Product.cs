@@ -23,7 +23,7 @@ namespace CafeCurveTools.Entities
         }
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return HashCode.Combine(Idx, Description, CupPrice1, CupPrice2, ExtraText);
         }
     }
 }

@@ -44,7 +44,7 @@ namespace CafeCurveTools.Entities
         }
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return JsonConvert.SerializeObject(this).GetHashCode();
         }
     }
 }

@@ -69,7 +69,7 @@ namespace CafeCurveTools.Entities
         }
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return HashCode.Combine(DecounterWaterFilterLowPercent, DecounterBrewerWasteLowPercent, DecounterPaperRollLowPercent, LowDecounterAlertFrequencyHours, SendDecountersFrequencyHours);
         }
     }
 }
