@@ -52,12 +52,13 @@ namespace Middleware.Common
         private static bool IsKnownHostKey(string host, byte[] hostKey)
         {
             string userKnownHosts = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ssh", "known_hosts");
+            string key = Convert.ToBase64String(hostKey);
 
             foreach (string knownHostsFile in new[] { "/etc/ssh/ssh_known_hosts", userKnownHosts }.Where(File.Exists))
             {
                 foreach (string[] fields in File.ReadLines(knownHostsFile).Select(line => line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries)))
                 {
-                    if (fields.Length >= 3 && fields[2] == Convert.ToBase64String(hostKey) && fields[0].Split(',').Any(name => name == host || IsHashOfHost(name, host)))
+                    if (fields.Length >= 3 && fields[2] == key && fields[0].Split(',').Any(name => name == host || IsHashOfHost(name, host)))
                     {
                         return true;
                     }
