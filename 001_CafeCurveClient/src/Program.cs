@@ -43,7 +43,7 @@ namespace CafeCurveClient
 
       try
       {
-        string baristaExecutable = config["HotUIExecutable"];
+        string uiExecutable      = config["HotUIExecutable"];
         string serviceExecutable = config["HotServiceExecutable"];
         string deviceDataFile    = config["DexFile"];
         string dailyActFile      = config["DailyActFile"];
@@ -51,7 +51,7 @@ namespace CafeCurveClient
         string teamViewerConfig  = config["TeamViewerConfigFile"];
         string decountersFile    = config["DecountersFile"];
 
-        string uiVersion = Toolset.GetAssemblyVersion(baristaExecutable, null);
+        string uiVersion = Toolset.GetAssemblyVersion(uiExecutable, null);
         string serviceVersion = Toolset.GetAssemblyVersion(serviceExecutable, null);
         string teamViewerId = Toolset.GetTeamViewerId(teamViewerConfig, null);
         string dexFirmwareVersion = Toolset.GetUcbFirmwareVersion(new FileInfo(deviceDataFile), null);
@@ -70,7 +70,7 @@ namespace CafeCurveClient
         catch
         {}
         
-        if(!DisplayTestResult("HotUI.exe found.", File.Exists(baristaExecutable)))
+        if(!DisplayTestResult("HotUI.exe found.", File.Exists(uiExecutable)))
         {
           failedTests++;
         }
@@ -596,7 +596,7 @@ namespace CafeCurveClient
 
       IServiceProvider serviceProvider = BuildServiceProvider();
 
-      Toolset instanceHelper = serviceProvider.GetRequiredService<Toolset>();
+      Toolset toolset = serviceProvider.GetRequiredService<Toolset>();
       ILogger<Program> logger = serviceProvider.GetRequiredService<ILogger<Program>>();
 
       logger.LogInformation($"Cafe Curve Client starting");
@@ -633,85 +633,85 @@ namespace CafeCurveClient
 
       if (args.Contains("/ping", StringComparer.OrdinalIgnoreCase))
       {
-        instanceHelper.SendPing();
+        toolset.SendPing();
       }
 
       if (args.Contains("/heartbeat", StringComparer.OrdinalIgnoreCase))
       {
-        instanceHelper.SendHeartbeat();
+        toolset.SendHeartbeat();
       }
 
       if (args.Contains("/dailyactions", StringComparer.OrdinalIgnoreCase))
       {
-        instanceHelper.SendDailyActions();
+        toolset.SendDailyActions();
       }
 
       if (args.Contains("/alerts", StringComparer.OrdinalIgnoreCase))
       {
-        instanceHelper.SendDecounterLowAlerts();
+        toolset.SendDecounterLowAlerts();
       }
 
       if (args.Contains("/decounters", StringComparer.OrdinalIgnoreCase))
       {
-        instanceHelper.SendDecounters();
+        toolset.SendDecounters();
       }
 
       if (args.Contains("/metadata", StringComparer.OrdinalIgnoreCase))
       {
-        instanceHelper.SendMetadata();
+        toolset.SendMetadata();
       }
 
       if (args.Contains("/sales", StringComparer.OrdinalIgnoreCase))
       {
-        instanceHelper.SendSales();
+        toolset.SendSales();
       }
 
       if (args.Contains("/syncsettings", StringComparer.OrdinalIgnoreCase))
       {
-        instanceHelper.CheckForSettingsChanges(true);
+        toolset.CheckForSettingsChanges(true);
       }
 
       if(args.Contains("/servicemenu", StringComparer.OrdinalIgnoreCase))
       {
-        instanceHelper.OpenServiceMenu();
+        toolset.OpenServiceMenu();
       }
 
       if (args.Contains("/softreboot", StringComparer.OrdinalIgnoreCase))
       {
-        instanceHelper.SoftReboot();
+        toolset.SoftReboot();
       }
 
       if (args.Contains("/hardreboot", StringComparer.OrdinalIgnoreCase))
       {
-        instanceHelper.HardReboot();
+        toolset.HardReboot();
       }
 
       if (args.Contains("/auto", StringComparer.OrdinalIgnoreCase))
       {
-        instanceHelper.SendHeartbeat();
-        instanceHelper.SendMetadata();
-        instanceHelper.SendDailyActions();
-        instanceHelper.SendSales();
-        instanceHelper.CheckForSettingsChanges(false);
+        toolset.SendHeartbeat();
+        toolset.SendMetadata();
+        toolset.SendDailyActions();
+        toolset.SendSales();
+        toolset.CheckForSettingsChanges(false);
 
-        if (instanceHelper.InstanceUserSettings.SendDecountersFrequencyHours > 0 &&
-            ((DateTime.UtcNow - instanceHelper.InstanceHistory.LastSendDecounters).TotalMinutes >= instanceHelper.InstanceUserSettings.SendDecountersFrequencyHours * 60))
+        if (toolset.InstanceUserSettings.SendDecountersFrequencyHours > 0 &&
+            ((DateTime.UtcNow - toolset.InstanceHistory.LastSendDecounters).TotalMinutes >= toolset.InstanceUserSettings.SendDecountersFrequencyHours * 60))
         {
-          instanceHelper.SendDecounters();
+          toolset.SendDecounters();
         }
         else
         {
-          logger.LogDebug($"Skipped sending decounters. It has been {(DateTime.UtcNow - instanceHelper.InstanceHistory.LastSendDecounters).TotalMinutes} minutes since the last send (SendDecountersFrequencyHours: {instanceHelper.InstanceUserSettings.SendDecountersFrequencyHours}).");
+          logger.LogDebug($"Skipped sending decounters. It has been {(DateTime.UtcNow - toolset.InstanceHistory.LastSendDecounters).TotalMinutes} minutes since the last send (SendDecountersFrequencyHours: {toolset.InstanceUserSettings.SendDecountersFrequencyHours}).");
         }
 
-        if (instanceHelper.InstanceUserSettings.DoLowDecounterCheck &&
-            (DateTime.UtcNow - instanceHelper.InstanceHistory.LastLowDecounterAlertCheck).TotalMinutes >= instanceHelper.InstanceUserSettings.LowDecounterAlertFrequencyHours * 60)
+        if (toolset.InstanceUserSettings.DoLowDecounterCheck &&
+            (DateTime.UtcNow - toolset.InstanceHistory.LastLowDecounterAlertCheck).TotalMinutes >= toolset.InstanceUserSettings.LowDecounterAlertFrequencyHours * 60)
         {
-          instanceHelper.SendDecounterLowAlerts();
+          toolset.SendDecounterLowAlerts();
         }
         else
         {
-          logger.LogDebug($"Skipped low decounter check. It has been {(DateTime.UtcNow - instanceHelper.InstanceHistory.LastLowDecounterAlertCheck).TotalMinutes} minutes since the last send (LowDecounterAlertFrequencyHours: {instanceHelper.InstanceUserSettings.LowDecounterAlertFrequencyHours}).");
+          logger.LogDebug($"Skipped low decounter check. It has been {(DateTime.UtcNow - toolset.InstanceHistory.LastLowDecounterAlertCheck).TotalMinutes} minutes since the last send (LowDecounterAlertFrequencyHours: {toolset.InstanceUserSettings.LowDecounterAlertFrequencyHours}).");
         }
       }
 
