@@ -75,7 +75,7 @@ namespace CafeCurveClient
             this.baseDirectory = configuration["BaseDirectory"];
             this.dexFilename = configuration["DexFile"];
 
-            this.userSettingsFilename = System.IO.Path.Combine(baseDirectory, "UserSettings.xml");
+            this.userSettingsFilename = System.IO.Path.Combine(baseDirectory, CafeCurveFilenames.UserSettingsXml);
             this.historyFilename = System.IO.Path.Combine(baseDirectory, "History.xml");
 
             if (!Directory.Exists(baseDirectory))
@@ -388,9 +388,9 @@ namespace CafeCurveClient
 
                             // write the change to file
                             logger.LogDebug($"About to build location CSV content to write to disk.");
-                            String newLocaitonCsvContent = DataFileUtilities.BuildIdxValuesCsvContent(idxValuesToWrite);
+                            String newLocationCsvContent = DataFileUtilities.BuildIdxValuesCsvContent(idxValuesToWrite);
                             logger.LogDebug($"About to write location CSV content to write to disk at {locationCsvInfo.FullName}.");
-                            System.IO.File.WriteAllText(locationCsvInfo.FullName, newLocaitonCsvContent);
+                            System.IO.File.WriteAllText(locationCsvInfo.FullName, newLocationCsvContent);
                             this.machineId = this.InstanceHistory.LastMachineId;
 
                             logger.LogInformation($"Machine ID successfully changed back to {this.InstanceHistory.LastMachineId}.");
@@ -875,12 +875,12 @@ namespace CafeCurveClient
                         if (File.Exists(Path.Combine(this.baseDirectory, "outbound", fileMetadataDto.Filename)))
                         {
                             decountersFileInfo = new FileInfo(Path.Combine(this.baseDirectory, "outbound", fileMetadataDto.Filename));
-                            DateTime outboundFileLastUpdatedAt_UtcMinutes = DateTime.MinValue;
+                            DateTime remoteFileLastUpdatedUtcMinutes = DateTime.MinValue;
 
                             if (fileMetadataDto.LastUpdated.HasValue)
                             {
                                 // cannot match the seconds from the middleware timestamp to a local file timestamp accurately...trim any seconds off for comparing the two
-                                outboundFileLastUpdatedAt_UtcMinutes = new DateTime(fileMetadataDto.LastUpdated.Value.Year, fileMetadataDto.LastUpdated.Value.Month, fileMetadataDto.LastUpdated.Value.Day, fileMetadataDto.LastUpdated.Value.Hour, fileMetadataDto.LastUpdated.Value.Minute, 0, DateTimeKind.Utc);
+                                remoteFileLastUpdatedUtcMinutes = new DateTime(fileMetadataDto.LastUpdated.Value.Year, fileMetadataDto.LastUpdated.Value.Month, fileMetadataDto.LastUpdated.Value.Day, fileMetadataDto.LastUpdated.Value.Hour, fileMetadataDto.LastUpdated.Value.Minute, 0, DateTimeKind.Utc);
                             }
 
                             if (fileMetadataDto.LastUpdated == null)
@@ -888,7 +888,7 @@ namespace CafeCurveClient
                                 logger.LogInformation($"Middleware does not have the file {fileMetadataDto.Filename}: flagging for upload.");
                                 fileToSubmitToMiddleware = new FileInfo(Path.Combine(this.baseDirectory, "outbound", fileMetadataDto.Filename));
                             }
-                            else if (outboundFileLastUpdatedAt_UtcMinutes < decountersFileInfo.LastWriteTimeUtc)
+                            else if (remoteFileLastUpdatedUtcMinutes < decountersFileInfo.LastWriteTimeUtc)
                             {
                                 logger.LogInformation($"Middleware version of file {fileMetadataDto.Filename} is older than the local copy.: flagging for upload.");
                                 fileToSubmitToMiddleware = new FileInfo(Path.Combine(this.baseDirectory, "outbound", fileMetadataDto.Filename));
@@ -987,8 +987,7 @@ namespace CafeCurveClient
 
                 if (sentTime.HasValue)
                 {
-                    DateTime paramSentTime = (DateTime)sentTime;
-                    TimeSpan? timeSpan = DateTime.UtcNow - paramSentTime;
+                    TimeSpan? timeSpan = DateTime.UtcNow - sentTime;
                     if (timeSpan.HasValue)
                     {
                         if (timeSpan.Value.TotalMinutes > this.maxClockDeviationMinutes || timeSpan.Value.TotalMinutes < -this.maxClockDeviationMinutes)
@@ -1067,8 +1066,8 @@ namespace CafeCurveClient
         {
             if (!String.IsNullOrEmpty(this.machineId))
             {
-                string version = GetAssemblyVersion(this.hotUiExecutable, this.logger);
-                string version2 = GetAssemblyVersion(this.hotServiceExecutable, this.logger);
+                string uiVersion = GetAssemblyVersion(this.hotUiExecutable, this.logger);
+                string serviceVersion = GetAssemblyVersion(this.hotServiceExecutable, this.logger);
                 string clientVersion = this.GetType().Assembly.GetName().Version.ToString();
 
                 string teamviewerId = GetTeamViewerId(configuration["TeamViewerConfigFile"], this.logger);
@@ -1086,9 +1085,9 @@ namespace CafeCurveClient
                 }
 
                 // If the file version is empty or unknown ("0.0.0.0"), use the "revision" value from VARS.CSV instead.
-                if (string.IsNullOrEmpty(version) || version == "0.0.0.0")
+                if (string.IsNullOrEmpty(uiVersion) || uiVersion == "0.0.0.0")
                 {
-                    version = this.GetIdxValue(new FileInfo(CafeCurveFilenames.VarsCsv), nameof(VarNames.revision));
+                    uiVersion = this.GetIdxValue(new FileInfo(CafeCurveFilenames.VarsCsv), nameof(VarNames.revision));
                 }
 
                 try
@@ -1100,13 +1099,13 @@ namespace CafeCurveClient
                     logger.LogError(ex, $"Unable to delete copy of \"{CafeCurveFilenames.VarsCsv}\"");
                 }
 
-                MetadataDTO metadata = new MetadataDTO() { TeamViewerId = teamviewerId, Version = version, Version2 = version2, Version3 = ucbVersion, Version4 = clientVersion };
+                MetadataDTO metadata = new MetadataDTO() { TeamViewerId = teamviewerId, Version = uiVersion, Version2 = serviceVersion, Version3 = ucbVersion, Version4 = clientVersion };
                 string metadataJson = JsonConvert.SerializeObject(metadata);
                 string metadataHash = EncryptionTools.GetMd5Hash(Encoding.ASCII.GetBytes(metadataJson));
 
                 if (metadataHash != InstanceHistory.LastMetadataHash)
                 {
-                    logger.LogInformation("Equipment metadata has changed since last check. Sending changed metadata to middleware [Name: " + this.machineId + "] [TeamViewer ID: " + teamviewerId + "] [Version: " + version + "] [Version2: " + version2 + "] [Version3: " + ucbVersion + "] [Version4: " + clientVersion + "].");
+                    logger.LogInformation("Equipment metadata has changed since last check. Sending changed metadata to middleware [Name: " + this.machineId + "] [TeamViewer ID: " + teamviewerId + "] [Version: " + uiVersion + "] [Version2: " + serviceVersion + "] [Version3: " + ucbVersion + "] [Version4: " + clientVersion + "].");
                     if (this.middlewareClient.SendMetadata(this.machineId, metadata))
                     {
                         logger.LogInformation("Middleware successfully received metadata update. Recording metadata hash to local history file.");
@@ -1145,7 +1144,7 @@ namespace CafeCurveClient
             string debugFileTemp = string.Empty;
             string sellLine = string.Empty;
             List<SaleDTO> soldItems = new List<SaleDTO>();
-            DateTime currentDateTimeUtcMinute = DateTime.MinValue;
+            DateTime lineTime = DateTime.MinValue;
 
             logger.LogDebug($"Checking for sales newer than {sellTime} {sellTime.Kind} to report to middleware.");
 
@@ -1203,22 +1202,20 @@ namespace CafeCurveClient
             {
                 for (int i = 0; i < linesSortedByKey.Count; i++)
                 {
-                    currentDateTimeUtcMinute = DateTime.SpecifyKind(linesSortedByKey[i].Key, DateTimeKind.Local);
+                    lineTime = DateTime.SpecifyKind(linesSortedByKey[i].Key, DateTimeKind.Local);
                     sellLine = linesSortedByKey[i].Value;
-                    if (sellLine.StartsWith("\x02" + "sell;") && currentDateTimeUtcMinute.ToUniversalTime() > sellTime && i + 1 < linesSortedByKey.Count)
+                    if (sellLine.StartsWith("\x02" + "sell;") && lineTime.ToUniversalTime() > sellTime && i + 1 < linesSortedByKey.Count)
                     {
                         // a sale only counts when the following line finalizes it
                         if (linesSortedByKey[i + 1].Value.StartsWith(@"LoadForm: finalize"))
                         {
                             string[] split = sellLine.Split(@";");
                             var selection = split[1];
-                            var hopper = split[2];
+                            var priceInCents = split[2];
 
                             string productName = string.Empty;
                             string productCode = string.Empty;
-                            decimal price = default(decimal);
-
-                            price = Convert.ToDecimal(hopper) * .01M;
+                            decimal price = Convert.ToDecimal(priceInCents) * .01M;
 
                             Beverage selectionBeverage1 = settings.Beverages.Where(b => b.Cup1Dex == selection).FirstOrDefault();
                             Beverage selectionBeverage2 = settings.Beverages.Where(b => b.Cup2Dex == selection).FirstOrDefault();
@@ -1238,7 +1235,7 @@ namespace CafeCurveClient
                                 productCode = selectionBeverage2.Idx;
                             }
 
-                            logger.LogDebug($"Found transaction ID {currentDateTimeUtcMinute.ToUniversalTime().ToString("yyyyMMddHHmmss")} to be transmitted.");
+                            logger.LogDebug($"Found transaction ID {lineTime.ToUniversalTime().ToString("yyyyMMddHHmmss")} to be transmitted.");
                             soldItems.Add(new SaleDTO()
                             {
                                 BadgeNum = null,
@@ -1259,8 +1256,8 @@ namespace CafeCurveClient
                                 },
                                 TaxTotal = 0.0M,
                                 TieredPricing = false,
-                                TransactionDate = currentDateTimeUtcMinute.ToUniversalTime(),
-                                TransactionId = currentDateTimeUtcMinute.ToUniversalTime().ToString("yyyyMMddHHmmss"),
+                                TransactionDate = lineTime.ToUniversalTime(),
+                                TransactionId = lineTime.ToUniversalTime().ToString("yyyyMMddHHmmss"),
                             });
                         }
                     }
@@ -1318,8 +1315,7 @@ namespace CafeCurveClient
         public void UpdateRemoteSettings(CafeCurveSettings localSettings)
         {
             // setup copying of local settings file to outbound directory
-            string localSettingsFilePath = string.Empty;
-            localSettingsFilePath = Path.Combine(this.baseDirectory, "outbound", CafeCurveFilenames.SettingsJson);
+            string localSettingsFilePath = Path.Combine(this.baseDirectory, "outbound", CafeCurveFilenames.SettingsJson);
 
             // ensure there is not a settings file already
             if (File.Exists(localSettingsFilePath))
