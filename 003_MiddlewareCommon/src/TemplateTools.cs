@@ -49,8 +49,8 @@ namespace Middleware.Common
                 {
                     string string1 = args[0].ToString()!;
                     string string2 = args[2].ToString()!;
-                    string lOperand = args[1].ToString()!;
-                    switch (lOperand)
+                    string comparisonOperator = args[1].ToString()!;
+                    switch (comparisonOperator)
                     {
                         case ">":
                             if (string1.Length > string2.Length)
@@ -103,8 +103,8 @@ namespace Middleware.Common
                 {
                     float number1 = float.Parse(args[0].ToString()!);
                     float number2 = float.Parse(args[2].ToString()!);
-                    string lOperand = args[1].ToString()!;
-                    switch (lOperand)
+                    string comparisonOperator = args[1].ToString()!;
+                    switch (comparisonOperator)
                     {
                         case ">":
                             if (number1 > number2)
@@ -201,8 +201,7 @@ namespace Middleware.Common
             #endregion
 
             // compile the template now
-            var compiledTemplate = handlebars.Compile(template);
-            return compiledTemplate;
+            return handlebars.Compile(template);
         }
 
 
