@@ -91,20 +91,20 @@ namespace Middleware.Common
             {
                 #region Check if it's a list of partial results; if so, use the one with the most complete data.
 
-                foreach (var addr2 in addresses)
+                foreach (var partialAddress in addresses)
                 {
                     output = new AddressDTO();
                     streetNumber = string.Empty;
                     streetName = string.Empty;
 
-                    if (addr2.Coordinates != null)
+                    if (partialAddress.Coordinates != null)
                     {
-                        output.Latitude = (decimal)addr2.Coordinates.Latitude;
-                        output.Longitude = (decimal)addr2.Coordinates.Longitude;
+                        output.Latitude = (decimal)partialAddress.Coordinates.Latitude;
+                        output.Longitude = (decimal)partialAddress.Coordinates.Longitude;
                     }
-                    if (addr2.Components != null)
+                    if (partialAddress.Components != null)
                     {
-                        foreach (var comp in addr2.Components)
+                        foreach (var comp in partialAddress.Components)
                         {
                             switch (comp.Types.First())
                             {
