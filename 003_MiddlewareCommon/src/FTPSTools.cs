@@ -10,7 +10,6 @@ namespace Middleware.Common
     {
         public static bool UploadFile(string hostname, string username, string password, string filenameToSend, string remoteFilePath, int maxTries = 3, FtpRemoteExists remoteFileExistsBehavior = FtpRemoteExists.Skip)
         {
-            string errorMessage = string.Empty;
             bool success = false;
             int retrySleepSeconds = 15;
 
@@ -31,9 +30,8 @@ namespace Middleware.Common
                     client.UploadFile(filenameToSend, remoteFilePath, existsMode: remoteFileExistsBehavior, createRemoteDir: false);
                     success = true;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    string message = ex.Message;
                     success = false;
                     Thread.Sleep(retrySleepSeconds * 1000);
                 }
@@ -44,7 +42,6 @@ namespace Middleware.Common
 
         public static bool UploadFile(string hostname, string username, string password, byte[] filenameDataToSend, string remoteFilePath, int maxTries = 3, FtpRemoteExists remoteFileExistsBehavior = FtpRemoteExists.Skip)
         {
-            string errorMessage = string.Empty;
             bool success = false;
             int retrySleepSeconds = 15;
 
@@ -65,9 +62,8 @@ namespace Middleware.Common
                     client.Upload(filenameDataToSend, remoteFilePath, existsMode: remoteFileExistsBehavior, createRemoteDir: false);
                     success = true;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    string message = ex.Message;
                     success = false;
                     Thread.Sleep(retrySleepSeconds * 1000);
                 }

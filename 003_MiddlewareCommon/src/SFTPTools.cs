@@ -13,7 +13,6 @@ namespace Middleware.Common
     {
         public static bool SendSFTPFile(string hostname, int port, string username, string password, string filenameToSend, string remoteFilePath, int maxTries = 3)
         {
-            string errorMessage = string.Empty;
             bool success = false;
             int retrySleepSeconds = 15;
 
@@ -34,9 +33,8 @@ namespace Middleware.Common
 
                     success = true;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    string message = ex.Message;
                     success = false;
                     Thread.Sleep(retrySleepSeconds * 1000);
                 }

@@ -28,7 +28,6 @@ namespace Middleware.Common
         public string GetWeatherJson(string postalCode, string countryCode)
         {
             string result = string.Empty;
-            string forecastJson = string.Empty;
             string url = string.Empty;
 
             postalCode = postalCode.Trim();
